@@ -93,7 +93,7 @@ class Server(http.server.BaseHTTPRequestHandler):
             tls = tls_context(host).wrap_socket(self.connection, server_side=True)
         except (ssl.SSLError, OSError) as error:
             self.log_error("TLS with %s failed: %s", host, error)
-        else:
+        else:  # a handler that knows the host serves the requests inside the tunnel, as it is made
             type("Tunnel", (Server,), {"host": host})(tls, self.client_address, self.server)
         self.close_connection = True
 
