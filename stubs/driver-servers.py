@@ -47,22 +47,26 @@ def tls_context(host):
         return contexts[host]
 
 
+def numbers(version):
+    return tuple(map(int, version.split(".")))
+
+
 def versions(server):
     """The versions the data file lists for server, as tuples of numbers."""
     with open(os.path.join(HERE, "driver-versions.txt")) as data:
         rows = [line.split() for line in data if line.strip() and not line.startswith("#")]
-    return [tuple(map(int, version.split("."))) for name, version in rows if name == server]
+    return [numbers(version) for name, version in rows if name == server]
 
 
 def latest(server, prefix):
-    asked = tuple(map(int, prefix.split(".")))
+    asked = numbers(prefix)
     matches = [v for v in versions(server) if v[:len(asked)] == asked]
-    return ".".join(map(str, max(matches))) + "\n" if matches else None
+    return (".".join(map(str, max(matches))) + "\n").encode() if matches else None
 
 
 def archive(server, version, folder):
     """A zip holding chromedriver.exe in folder, for a version server lists."""
-    if tuple(map(int, version.split("."))) not in versions(server):
+    if numbers(version) not in versions(server):
         return None
     buffer = io.BytesIO()
     with zipfile.ZipFile(buffer, "w") as zip_file:
@@ -107,8 +111,6 @@ class Server(http.server.BaseHTTPRequestHandler):
         if body is None:
             self.send_error(404)
             return
-        if isinstance(body, str):
-            body = body.encode()
         self.send_response(200)
         self.send_header("Content-Length", str(len(body)))
         self.end_headers()
