@@ -1604,9 +1604,21 @@ namespace Chromedriver_VelbeBex
             catch (OperationCanceledException)
             {
                 // OperationCanceledException includes TaskCanceledException, which HttpClient
-                // raises when its timeout elapses as well as when the token is cancelled.
-                UpdateCompleted = true;
+                // raises when its timeout elapses as well as when the token is cancelled. The bar
+                // is reset before UpdateCompleted is set, as the guard in SetProgress would drop
+                // the 0; Cancel and closing have set it already, so their 0 is still dropped.
                 SetProgress(0);
+                UpdateCompleted = true;
+
+                // Only a timeout leaves the token uncancelled.
+                if (!CancelSource.IsCancellationRequested)
+                    MessageBox.Show(
+                        "ChromeDriver update failed." +
+                        Environment.NewLine +
+                        "The download timed out.",
+                        "Update Error",
+                        MessageBoxButtons.OK,
+                        MessageBoxIcon.Error);
             }
             catch (UnauthorizedAccessException)
             {

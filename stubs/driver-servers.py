@@ -8,7 +8,8 @@ in STATE_DIR, where `cert-sync --user` trusts it for Mono), and answers the requ
 driver-versions.txt beside this file:
   LATEST_RELEASE_<prefix>  the newest version whose leading fields are the asked ones, else 404;
   an archive URL           a zip built on request holding chromedriver.exe where the real one
-                           holds it, sent with a Content-Length; 404 for a version it lacks.
+                           holds it, sent with a Content-Length; 404 for a version it lacks; no
+                           answer at all, until the client gives up, for a version marked unanswered.
 Usage: driver-servers.py PORT STATE_DIR
 """
 import http.server
@@ -51,11 +52,11 @@ def numbers(version):
     return tuple(map(int, version.split(".")))
 
 
-def versions(server):
-    """The versions the data file lists for server, as tuples of numbers."""
+def versions(server, *marks):
+    """The versions the data file lists for server (with these marks), as tuples of numbers."""
     with open(os.path.join(HERE, "driver-versions.txt")) as data:
         rows = [line.split() for line in data if line.strip() and not line.startswith("#")]
-    return [numbers(version) for name, version in rows if name == server]
+    return [numbers(row[1]) for row in rows if row[0] == server and set(marks) <= set(row[2:])]
 
 
 def latest(server, prefix):
@@ -64,10 +65,15 @@ def latest(server, prefix):
     return (".".join(map(str, max(matches))) + "\n").encode() if matches else None
 
 
+UNANSWERED = object()
+
+
 def archive(server, version, folder):
     """A zip holding chromedriver.exe in folder, for a version server lists."""
     if numbers(version) not in versions(server):
         return None
+    if numbers(version) in versions(server, "unanswered"):
+        return UNANSWERED
     buffer = io.BytesIO()
     with zipfile.ZipFile(buffer, "w") as zip_file:
         zip_file.writestr(folder + "chromedriver.exe", ("chromedriver %s\n" % version).encode() * 4096)
@@ -110,6 +116,10 @@ class Server(http.server.BaseHTTPRequestHandler):
                 break
         if body is None:
             self.send_error(404)
+            return
+        if body is UNANSWERED:  # holds the request until the client closes the connection
+            self.rfile.read()
+            self.close_connection = True
             return
         self.send_response(200)
         self.send_header("Content-Length", str(len(body)))

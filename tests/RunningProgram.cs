@@ -72,14 +72,15 @@ namespace Chromedriver_VelbeBex
         }
 
         /// <summary>
-        /// The dialog with this title once it is open; its controls are reached through Ui.
+        /// The dialog with this title once it is open, within seconds; its controls are reached
+        /// through Ui.
         /// </summary>
-        internal Form Dialog(string title)
+        internal Form Dialog(string title, int seconds = 60)
         {
             Form dialog = null;
 
             WaitFor("the dialog " + title, () =>
-                (dialog = OpenDialog(title)) != null);
+                (dialog = OpenDialog(title)) != null, seconds);
 
             return dialog;
         }
@@ -131,13 +132,13 @@ namespace Chromedriver_VelbeBex
             Assert.True(Exited(TimeSpan.FromSeconds(30)), "The program did not end.");
         }
 
-        internal static void WaitFor(string what, Func<bool> condition)
+        internal static void WaitFor(string what, Func<bool> condition, int seconds = 60)
         {
             Stopwatch clock = Stopwatch.StartNew();
 
             while (!condition())
             {
-                if (clock.Elapsed > TimeSpan.FromSeconds(60))
+                if (clock.Elapsed > TimeSpan.FromSeconds(seconds))
                     throw new TimeoutException("Waited in vain for " + what + ".");
 
                 Thread.Sleep(50);
@@ -154,6 +155,22 @@ namespace Chromedriver_VelbeBex
         /// </summary>
         internal static bool RanInItsOwnProcess(object test, string method, params string[] arguments)
         {
+            return RanInItsOwnProcessBy("mono", "", test, method, arguments);
+        }
+
+        /// <summary>
+        /// As RanInItsOwnProcess, with that process's clock running ten times as fast (libfaketime's
+        /// faketime), so that the program's waits of ten minutes end after one, and the waits here
+        /// too are a tenth as long.
+        /// </summary>
+        internal static bool RanInItsOwnProcessWithAFastClock(object test, string method)
+        {
+            return RanInItsOwnProcessBy("faketime", "-f \"+0 x10\" mono ", test, method);
+        }
+
+        private static bool RanInItsOwnProcessBy(
+            string command, string commandArguments, object test, string method, params string[] arguments)
+        {
             if (Application.StartupPath ==
                 Path.GetDirectoryName(typeof(VelbeBex).Assembly.Location))
             {
@@ -162,7 +179,8 @@ namespace Chromedriver_VelbeBex
 
             ProcessStartInfo start =
                 new ProcessStartInfo(
-                    "mono",
+                    command,
+                    commandArguments +
                     "\"" + new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath + "\" " +
                     test.GetType().FullName + " " + method + " " +
                     string.Join(" ", arguments));

@@ -169,6 +169,30 @@ namespace Chromedriver_VelbeBex
         }
 
         [Fact]
+        public void Update_WhoseDownloadTimesOutShowsUpdateError()
+        {
+            // HttpClient's timeout in the program is ten minutes, which pass there in one.
+            if (RunningProgram.RanInItsOwnProcessWithAFastClock(this, nameof(Update_WhoseDownloadTimesOutShowsUpdateError)))
+                return;
+
+            // The servers never answer the download of this driver.
+            InstallChrome("122.0.6261.94");
+
+            using (RunningProgram program = new RunningProgram())
+            {
+                Assert.Equal("122.0.6261.94", program.Detected());
+
+                program.Click("BtnUpdate");
+
+                Form error = program.Dialog("Update Error", 11 * 60);
+
+                Assert.Equal("0%", program.Text("LblPercentage"));
+
+                program.CloseDialog(error);
+            }
+        }
+
+        [Fact]
         public void OpenFolder_StartsExplorerOnTheProgramFolder()
         {
             if (RunningProgram.RanInItsOwnProcess(this, nameof(OpenFolder_StartsExplorerOnTheProgramFolder)))
