@@ -52,11 +52,11 @@ def numbers(version):
     return tuple(map(int, version.split(".")))
 
 
-def versions(server, *marks):
-    """The versions the data file lists for server (with these marks), as tuples of numbers."""
+def versions(server):
+    """The versions the data file lists for server, as tuples of numbers, each with its marks."""
     with open(os.path.join(HERE, "driver-versions.txt")) as data:
         rows = [line.split() for line in data if line.strip() and not line.startswith("#")]
-    return [numbers(row[1]) for row in rows if row[0] == server and set(marks) <= set(row[2:])]
+    return {numbers(row[1]): row[2:] for row in rows if row[0] == server}
 
 
 def latest(server, prefix):
@@ -70,9 +70,10 @@ UNANSWERED = object()
 
 def archive(server, version, folder):
     """A zip holding chromedriver.exe in folder, for a version server lists."""
-    if numbers(version) not in versions(server):
+    marks = versions(server).get(numbers(version))
+    if marks is None:
         return None
-    if numbers(version) in versions(server, "unanswered"):
+    if "unanswered" in marks:
         return UNANSWERED
     buffer = io.BytesIO()
     with zipfile.ZipFile(buffer, "w") as zip_file:
